@@ -18,13 +18,7 @@ namespace SmartClass_Student_AGENT
         {
             return TransferListener.Start("CLIENT UPDATE", CLIENT_UPDATE_PORT, collectorAddress, stream =>
             {
-                Directory.CreateDirectory(UPDATE_DIRECTORY);
-                string zipPath = Path.Combine(UPDATE_DIRECTORY, fileName);
-                using (FileStream file = File.Create(zipPath))
-                {
-                    stream.CopyTo(file);
-                    AgentLogger.Log("CLIENT UPDATE RECEIVED : " + file.Length + " bytes | " + zipPath);
-                }
+                string zipPath = TransferListener.ReceiveFile("CLIENT UPDATE", stream, UPDATE_DIRECTORY, fileName);
 
                 int extracted = 0;
                 using (ZipArchive archive = ZipFile.OpenRead(zipPath))

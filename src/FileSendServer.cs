@@ -1,5 +1,3 @@
-using System.IO;
-
 namespace SmartClass_Student_AGENT
 {
     /// <summary>
@@ -13,15 +11,7 @@ namespace SmartClass_Student_AGENT
         public static bool Start(string fileName)
         {
             return TransferListener.Start("FILE SEND", FILE_SEND_PORT, null, stream =>
-            {
-                Directory.CreateDirectory(TEMP_DIRECTORY);
-                string path = Path.Combine(TEMP_DIRECTORY, fileName);
-                using (FileStream file = File.Create(path))
-                {
-                    stream.CopyTo(file);
-                    AgentLogger.Log("FILE SEND RECEIVED : " + file.Length + " bytes | " + path);
-                }
-            });
+                TransferListener.ReceiveFile("FILE SEND", stream, TEMP_DIRECTORY, fileName));
         }
     }
 }

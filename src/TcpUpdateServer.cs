@@ -1,5 +1,3 @@
-using System.IO;
-
 namespace SmartClass_Student_AGENT
 {
     /// <summary>
@@ -15,12 +13,7 @@ namespace SmartClass_Student_AGENT
         {
             return TransferListener.Start("UPDATE", UPDATE_PORT, null, stream =>
             {
-                Directory.CreateDirectory(UPDATE_DIRECTORY);
-                using (FileStream file = File.Create(Path.Combine(UPDATE_DIRECTORY, UPDATE_FILE_NAME)))
-                {
-                    stream.CopyTo(file);
-                    AgentLogger.Log("UPDATE RECEIVED : " + file.Length + " bytes");
-                }
+                TransferListener.ReceiveFile("UPDATE", stream, UPDATE_DIRECTORY, UPDATE_FILE_NAME);
 
                 if (AgentUpdater.PrepareUpdate())
                 {

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -38,6 +39,22 @@ namespace SmartClass_Student_AGENT
             thread.IsBackground = true;
             thread.Start();
             return true;
+        }
+
+        /// <summary>
+        /// Writes everything the collector sends, until it closes its side, into the folder.
+        /// </summary>
+        public static string ReceiveFile(string area, Stream source, string directory, string fileName)
+        {
+            Directory.CreateDirectory(directory);
+            string path = Path.Combine(directory, fileName);
+            using (FileStream file = File.Create(path))
+            {
+                source.CopyTo(file);
+                AgentLogger.Log(area + " RECEIVED : " + file.Length + " bytes | " + path);
+            }
+
+            return path;
         }
 
         private static void Serve(string area, TcpListener listener, IPAddress collectorAddress, Action<NetworkStream> exchange)

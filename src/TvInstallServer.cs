@@ -68,13 +68,8 @@ namespace SmartClass_Student_AGENT
                         continue;
                     }
 
-                    Directory.CreateDirectory(TEMP_DIRECTORY);
-                    string installerPath = Path.GetFullPath(Path.Combine(TEMP_DIRECTORY, INSTALLER_FILE_NAME));
-                    using (FileStream file = File.Create(installerPath))
-                    {
-                        context.Request.InputStream.CopyTo(file);
-                        AgentLogger.Log("TV INSTALL RECEIVED : " + file.Length + " bytes | " + installerPath);
-                    }
+                    string installerPath = Path.GetFullPath(
+                        TransferListener.ReceiveFile("TV INSTALL", context.Request.InputStream, TEMP_DIRECTORY, INSTALLER_FILE_NAME));
 
                     int exitCode = Program.RunProcess("msiexec", "/i \"" + installerPath + "\" /qn");
                     AgentLogger.Log("TV INSTALL MSIEXEC : exit=" + exitCode);

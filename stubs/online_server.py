@@ -21,10 +21,12 @@ if bool(A.update_file) != bool(A.update_version):
 os.makedirs(A.dir, exist_ok=True)
 CERT, KEY = os.path.join(A.dir, "cert.pem"), os.path.join(A.dir, "key.pem")
 LOG = os.path.join(A.dir, "checkins.log")
+# A subject of its own: Mono's store files certificates by subject, and cert-sync drops those
+# that are not in the list it is given.
 if not (os.path.exists(CERT) and os.path.exists(KEY)):
     subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes",
-                    "-keyout", KEY, "-out", CERT, "-days", "365", "-subj", "/CN=localhost",
-                    "-addext", "subjectAltName=DNS:localhost"], check=True)
+                    "-keyout", KEY, "-out", CERT, "-days", "365", "-subj", "/CN=localhost/O=stand-in " + secrets.token_hex(4),
+                    "-addext", "subjectAltName=DNS:localhost"], check=True, stderr=subprocess.DEVNULL)
 try:
     subprocess.run(["cert-sync", "--user", CERT], check=False)
 except FileNotFoundError:
