@@ -1,7 +1,7 @@
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Net.Http;
+using System.Net;
 using System.Text;
 using Xunit;
 
@@ -38,10 +38,10 @@ namespace SmartClass_Student_AGENT.Tests
             Assert.Equal("SMARTCLASS_STUDENT_TV_INSTALL_READY", AgentFixture.Send("SMARTCLASS_STUDENT_TV_INSTALL"));
             Assert.Equal("SMARTCLASS_STUDENT_TV_INSTALL_FAIL", AgentFixture.Send("SMARTCLASS_STUDENT_TV_INSTALL"));
 
-            using (HttpClient http = new HttpClient())
+            // A status other than 2xx throws.
+            using (WebClient http = new WebClient())
             {
-                HttpResponseMessage response = http.PutAsync("http://127.0.0.1:45003/", new ByteArrayContent(new byte[] { 1, 2, 3 })).Result;
-                Assert.Equal(200, (int)response.StatusCode);
+                http.UploadData("http://127.0.0.1:45003/", "PUT", new byte[] { 1, 2, 3 });
             }
 
             Assert.Matches("msiexec /i .*TeamViewer_Host.msi /qn", _agent.StubsLog());
