@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Security.Principal;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 namespace SmartClass_Student_AGENT
@@ -85,7 +86,11 @@ namespace SmartClass_Student_AGENT
                 return "\"\"";
             }
 
-            return "\"" + argument.Replace("\"", "\\\"") + "\"";
+            // Backslashes are literal unless a quote follows them, so a run of them before an
+            // inner quote or the closing quote is doubled.
+            string escaped = Regex.Replace(argument, "(\\\\*)\"", "$1$1\\\"");
+            escaped = Regex.Replace(escaped, "(\\\\+)$", "$1$1");
+            return "\"" + escaped + "\"";
         }
     }
 }

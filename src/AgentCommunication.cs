@@ -31,10 +31,19 @@ namespace SmartClass_Student_AGENT
         /// </summary>
         private const char FIELD_SEPARATOR = '§';
 
+        /// <summary>
+        /// SIO_UDP_CONNRESET: Windows reports an ICMP port unreachable for an earlier reply as a
+        /// reset on the next Receive unless this is switched off.
+        /// </summary>
+        private const int SIO_UDP_CONNRESET = -1744830452;
+
         private Thread _thread;
         private UdpClient _udp;
  
         private bool _running = false;
+
+        // Set by Stop, so the error back-off ends at once.
+        private readonly ManualResetEvent _stopEvent = new ManualResetEvent(false);
 
         public void Start()
         {
@@ -52,6 +61,7 @@ namespace SmartClass_Student_AGENT
             {
             }
 
+            _stopEvent.Reset();
             _running = true;
 
             AgentLogger.Log("Agent START");
@@ -65,6 +75,7 @@ namespace SmartClass_Student_AGENT
         public void Stop()
         {
             _running = false;
+            _stopEvent.Set();
 
             AgentLogger.Log("Agent STOP");
 
@@ -80,9 +91,8 @@ namespace SmartClass_Student_AGENT
                 if (_thread != null &&
                     _thread.IsAlive)
                 {
-                    // Waits at most 5 s. If the thread is inside the 60 s back-off sleep, the join
-                    // times out, and the thread exits on its own once the sleep ends and it sees
-                    // _running is false.
+                    // Waits at most 5 s. The back-off wait ends at once on _stopEvent, so the
+                    // thread is gone before a later Start.
                     _thread.Join(5000);
                 }
             }
@@ -122,6 +132,15 @@ namespace SmartClass_Student_AGENT
                         // client.
                         _udp = udp;
                         consecutiveErrors = 0;
+
+                        try
+                        {
+                            udp.Client.IOControl(SIO_UDP_CONNRESET, new byte[] { 0, 0, 0, 0 }, null);
+                        }
+                        catch
+                        {
+                            // Other platforms do not know the code and do not report such resets.
+                        }
 
                         AgentLogger.Log(
                             "UDP listening on port " +
@@ -734,7 +753,7 @@ else if (message.Trim() == "SMARTCLASS_STUDENT_TV_ID_REQUEST")
                         // ten times 2 s apart and then once a minute.
                         int sleepMs = consecutiveErrors > 10 ? 60000 : 2000;
                         AgentLogger.Log("ERROR #" + consecutiveErrors + " (next retry in " + (sleepMs / 1000) + "s): " + ex);
-                        Thread.Sleep(sleepMs);
+                        _stopEvent.WaitOne(sleepMs);
                     }
                 }
                 finally

@@ -121,7 +121,7 @@ namespace SmartClass_Student_AGENT
                     }
 
                     byte[] protectedBytes = Convert.FromBase64String(encoded.ToString());
-                    byte[] bytes = ProtectedData.Unprotect(protectedBytes, null, DataProtectionScope.LocalMachine);
+                    byte[] bytes = ProtectedData.Unprotect(protectedBytes, null, DataProtectionScope.CurrentUser);
                     return Encoding.UTF8.GetString(bytes);
                 }
             }
@@ -137,7 +137,7 @@ namespace SmartClass_Student_AGENT
             try
             {
                 byte[] bytes = Encoding.UTF8.GetBytes(token);
-                byte[] protectedBytes = ProtectedData.Protect(bytes, null, DataProtectionScope.LocalMachine);
+                byte[] protectedBytes = ProtectedData.Protect(bytes, null, DataProtectionScope.CurrentUser);
                 string encoded = Convert.ToBase64String(protectedBytes);
 
                 using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Security.Cryptography;
 using System.Text;
 using System.Web.Script.Serialization;
 using SmartClass_Student_AGENT;
@@ -81,6 +82,9 @@ namespace SmartClass_Student_AGENT.Tests
             Assert.Equal("success", request.Value["update_result"]);
 
             Assert.Equal("token-1", AgentIdentity.GetAgentToken());
+            // The stored token opens only for the agent's own account, not for any account on the PC.
+            byte[] stored = Convert.FromBase64String((string)AgentFixture.GetAgentValue("AgentToken"));
+            Assert.Throws<CryptographicException>(() => ProtectedData.Unprotect(stored, null, DataProtectionScope.LocalMachine));
             Assert.Equal(15, AgentIdentity.GetRestartCheckinGapMinutes());
             Assert.NotNull(AgentIdentity.GetLastCheckinAt());
             Assert.Null(AgentFixture.GetAgentValue("OnlineUpdatePending"));
