@@ -182,8 +182,7 @@ namespace SmartClass_Student_AGENT
                 {
                     foreach (ManagementBaseObject management in searcher.Get())
                     {
-                        ManagementObject mo = (ManagementObject)management;
-                        object uuid = mo["UUID"];
+                        object uuid = management["UUID"];
 
                         if (uuid != null)
                         {

@@ -49,11 +49,10 @@ namespace SmartClass_Student_AGENT
             AgentLogger.Log("STARTING UPDATER");
 
             string currentAgentFile = Application.ExecutablePath;
-            string updaterFile = UPDATER_FILE_PATH;
 
-            AgentLogger.Log("UPDATER FILE : " + updaterFile);
+            AgentLogger.Log("UPDATER FILE : " + UPDATER_FILE_PATH);
 
-            if (!File.Exists(updaterFile))
+            if (!File.Exists(UPDATER_FILE_PATH))
             {
                 AgentLogger.Log("UPDATER FILE NOT FOUND");
                 return;
@@ -61,7 +60,7 @@ namespace SmartClass_Student_AGENT
 
             try
             {
-                string updaterRunnerFile = CreateUpdaterRunnerFile(updaterFile);
+                string updaterRunnerFile = CreateUpdaterRunnerFile(UPDATER_FILE_PATH);
                 AgentLogger.Log("UPDATER RUNNER FILE : " + updaterRunnerFile);
 
                 if (File.Exists(UPDATE_FILE_PATH))

@@ -43,13 +43,13 @@ namespace SmartClass_Student_AGENT
                 }
 
                 // Driver muze mit buzeni magic packetem zapnute i mimo armed seznam.
-                WakeMagicState mp = ReadWakeOnMagicPacket(adapter);
-                if (mp == WakeMagicState.Enabled)
+                WakeMagicState magicPacketState = ReadWakeOnMagicPacket(adapter);
+                if (magicPacketState == WakeMagicState.Enabled)
                 {
                     return WolCheckResult.Ok(mac, name, "Driver sitovky ma zapnute buzeni magic packetem (Wake on Magic Packet).");
                 }
 
-                if (mp == WakeMagicState.Disabled)
+                if (magicPacketState == WakeMagicState.Disabled)
                 {
                     return WolCheckResult.Fail(mac, name,
                         "Driver sitovky ma buzeni magic packetem vypnute (*WakeOnMagicPacket=0).");
