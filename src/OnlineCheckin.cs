@@ -16,7 +16,7 @@ namespace SmartClass_Student_AGENT
     {
         private const int PERIODIC_CHECKIN_MINUTES = 60;
         private const int REQUEST_TIMEOUT_MS = 30000;
-        private const string PROTOCOL_VERSION = "2";
+        internal const string PROTOCOL_VERSION = "2";
         private const string REASON_POST_UPDATE = "post_update";
         private const string REASON_PERIODIC = "periodic";
 

@@ -290,7 +290,7 @@ namespace SmartClass_Student_AGENT
                 using (ManualResetEventSlim doneEvent = new ManualResetEventSlim(false))
                 {
                     client.Headers.Add("X-SC-Key", ServerConfig.API_KEY);
-                    client.Headers.Add("X-SC-Protocol", 2.ToString());
+                    client.Headers.Add("X-SC-Protocol", OnlineCheckin.PROTOCOL_VERSION);
 
                     bool hadError = false;
 

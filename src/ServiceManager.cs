@@ -139,7 +139,7 @@ namespace SmartClass_Student_AGENT
             DateTime started = DateTime.Now;
 
             // Polls every 500 ms for up to 30 s, then throws System.TimeoutException.
-            while (DateTime.Now - started < TimeSpan.FromSeconds(30))
+            while (DateTime.Now - started < DefaultTimeout)
             {
                 if (IsInstalled())
                 {
