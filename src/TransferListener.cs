@@ -7,8 +7,10 @@ using System.Threading;
 namespace SmartClass_Student_AGENT
 {
     /// <summary>
-    /// The one TCP exchange that follows a READY reply. The port is bound before READY is sent, one
-    /// connection is taken on a background thread within 60 s, and the port is closed again.
+    /// The one TCP exchange that goes with a READY reply. The port is bound before READY is sent,
+    /// except for logs download, which sends READY first and leaves the console to retry its
+    /// connection. One connection is taken on a background thread within 60 s, and the port is
+    /// closed again.
     /// </summary>
     internal static class TransferListener
     {

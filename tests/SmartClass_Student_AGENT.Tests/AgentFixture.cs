@@ -139,9 +139,27 @@ namespace SmartClass_Student_AGENT.Tests
             }
         }
 
+        /// <summary>
+        /// Connects as the console does: a refused connection is retried until the port listens,
+        /// because logs download sends READY before it binds.
+        /// </summary>
         public static byte[] Download(int port)
         {
-            using (TcpClient client = new TcpClient("127.0.0.1", port))
+            TcpClient connected = null;
+            WaitUntil(() =>
+            {
+                try
+                {
+                    connected = new TcpClient("127.0.0.1", port);
+                    return true;
+                }
+                catch (SocketException)
+                {
+                    return false;
+                }
+            }, "port " + port + " to listen");
+
+            using (TcpClient client = connected)
             using (MemoryStream received = new MemoryStream())
             {
                 client.GetStream().CopyTo(received);
