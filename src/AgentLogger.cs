@@ -12,6 +12,9 @@ namespace SmartClass_Student_AGENT
         private const string REGISTRY_KEY_PATH = "SOFTWARE\\SmartClass_Student_AGENT";
         private const string REGISTRY_RUNTIME_LOG_PATH_VALUE = "RuntimeLogPath";
 
+        // The agent's threads log at once; a second open of the file would fail and lose its line.
+        private static readonly object LogFileLock = new object();
+
         public static void Log(string text)
         {
             try
@@ -26,10 +29,13 @@ namespace SmartClass_Student_AGENT
 
                 string separator = text == "SERVICE START" ? "----------------------" + Environment.NewLine : string.Empty;
 
-                File.AppendAllText(
-                    logPath,
-                    separator + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " | [LITE] " + text + Environment.NewLine,
-                    Encoding.UTF8);
+                lock (LogFileLock)
+                {
+                    File.AppendAllText(
+                        logPath,
+                        separator + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " | [LITE] " + text + Environment.NewLine,
+                        Encoding.UTF8);
+                }
             }
             catch
             {

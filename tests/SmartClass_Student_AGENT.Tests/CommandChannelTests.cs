@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using SmartClass_Student_AGENT;
 using Xunit;
 
@@ -66,6 +68,26 @@ namespace SmartClass_Student_AGENT.Tests
             Assert.True(stop >= 0 && stop < log.LastIndexOf("SERVICE START"));
             Assert.Contains("UDP listening on port 45001", log.Substring(log.LastIndexOf("SERVICE START")));
             Assert.Contains("netsh advfirewall firewall add rule name=SmartClass Student Agent dir=in action=allow", _agent.StubsLog());
+        }
+
+        [Fact]
+        public void LinesLoggedByTwoThreadsAtOnceAreAllKept()
+        {
+            string run = Guid.NewGuid().ToString("N");
+            Thread other = new Thread(() => LogLines(run + " A"));
+            other.Start();
+            LogLines(run + " B");
+            other.Join();
+
+            Assert.Equal(600, AgentFixture.RuntimeLog().Split('\n').Count(line => line.Contains(run)));
+        }
+
+        private static void LogLines(string prefix)
+        {
+            for (int i = 0; i < 300; i++)
+            {
+                AgentLogger.Log("LOG TEST : " + prefix + " " + i);
+            }
         }
     }
 }
